@@ -32,7 +32,7 @@ namespace ToolkitApp
         const string COMPANY_FULL = "蜂维科技";
         const string SITE_URL = "";
         const string DESC = "7 个 PDF 与图片工具装在一个窗口，合并、拆分、转图、压缩全部本机处理，不上传。";
-        const string API_BASE = "https://licensing.example/lic";
+        static readonly string API_BASE = Environment.GetEnvironmentVariable("PDFBOX_API_BASE") ?? "https://licensing.example/lic";
         const bool IS_FREE = false;
         const int TRIAL_PER_DAY = 3;
         const string LIC_KEY = "<LICENSE_HMAC_KEY>";   // 仅本地兜底验签用
