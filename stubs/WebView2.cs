@@ -5,6 +5,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+#pragma warning disable CS0067   // 不显示页面，也就没有新窗口请求
 
 namespace Microsoft.Web.WebView2.Core
 {
