@@ -13,8 +13,8 @@ build() {
   mkdir -p out && mcs -nologo -out:out/AccountServer.exe stubs/AccountServer.cs
 }
 
-server() {   # 账号 / 授权 / 订单服务替身，只听本机
-  mono out/AccountServer.exe "$PORT" & SERVER=$!
+server() {   # 账号 / 授权 / 订单服务替身，只听本机；参数是存档文件（启动时给，测试不给）
+  mono out/AccountServer.exe "$PORT" "$@" & SERVER=$!
   trap 'kill $SERVER 2>/dev/null || true' EXIT
   for _ in $(seq 50); do
     kill -0 $SERVER 2>/dev/null || break
@@ -32,7 +32,7 @@ case "${1:-}" in
     HOME=$(mktemp -d) xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" mono "$runner" tests/bin/Debug/net48/ToolkitApp.Tests.dll -noappdomain
     NODE_PATH=web/node_modules node tests/page.test.js src/obj/Debug/net48/app.zip ;;
   start)
-    shift; build; server
+    shift; build; server out/accounts.tsv
     mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run   # Windows 一向有的 HKCU Run 键
     if [ -n "${DISPLAY:-}" ]; then mono src/bin/Debug/net48/ToolkitApp.exe "$@"
     else xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" mono src/bin/Debug/net48/ToolkitApp.exe "$@"; fi ;;

@@ -1,5 +1,5 @@
 // 替身（stand-in）：账号 / 授权 / 订单服务器。真正的服务器在这里连不上，这个小服务只回应 Program.cs 发出的那几种请求。
-// 用法：mono AccountServer.exe 端口   （只听 127.0.0.1；账号与令牌都在内存里，重启即清空）
+// 用法：mono AccountServer.exe 端口 [存档文件]   （只听 127.0.0.1；账号与令牌在内存里，给了存档文件就逐行记下，重启后读回）
 // 它真的注册、登录、认令牌，但从不发放授权：授权行的状态永远是 "unpaid"；按设备查订单永远查不到已支付的订单。
 using System;
 using System.Collections.Generic;
@@ -13,8 +13,16 @@ static class AccountServer
     static readonly Dictionary<string, string> Passwords = new Dictionary<string, string>();   // 账号 → 密码的 SHA-256
     static readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();      // 令牌 → 账号
 
+    static string Store;
+
     static void Main(string[] args)
     {
+        if (args.Length > 1 && File.Exists(Store = args[1]))
+            foreach (string line in File.ReadAllLines(Store))
+            {
+                string[] f = line.Split('\t');
+                (f[0] == "A" ? Passwords : Tokens)[f[1]] = f[2];
+            }
         var http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0]) + "/");
         http.Start();
@@ -42,7 +50,7 @@ static class AccountServer
             {
                 if (account.Length == 0 || password.Length == 0) return Fail("账号和密码不能为空");
                 if (Passwords.ContainsKey(account)) return Fail("账号已存在");
-                Passwords[account] = Hash(password);
+                Keep(Passwords, "A", account, Hash(password));
                 return "{\"ok\":true}";
             }
             if (path.EndsWith("/api/accounts/login"))
@@ -50,7 +58,7 @@ static class AccountServer
                 string h;
                 if (!Passwords.TryGetValue(account, out h) || h != Hash(password)) return Fail("账号或密码错误");
                 string token = Guid.NewGuid().ToString("N");
-                Tokens[token] = account;
+                Keep(Tokens, "T", token, account);
                 return "{\"ok\":true,\"account\":\"" + Esc(account) + "\",\"token\":\"" + token + "\"," + Entitlements() + "}";
             }
             if (path.EndsWith("/api/accounts/me"))
@@ -67,6 +75,12 @@ static class AccountServer
             return "<!doctype html><meta charset=\"utf-8\"><title>重设口令</title><p>重设口令请联系客服，提供账号与本机注册码。</p>";
         }
         return Fail("没有这个接口：" + path);
+    }
+
+    static void Keep(Dictionary<string, string> map, string kind, string key, string value)
+    {
+        map[key] = value;
+        if (Store != null) File.AppendAllText(Store, kind + "\t" + key + "\t" + value + "\n");
     }
 
     // 授权行：本品 sku，状态永远是未支付
