@@ -7,8 +7,7 @@ cd "$(dirname "$0")"
 PORT=${PDFBOX_PORT:-18931}
 export PDFBOX_API_BASE="http://127.0.0.1:$PORT/lic"
 
-build() {
-  (cd web && npm ci --omit=optional --no-audit --no-fund)
+build() {   # 构建时 web/ 还没有 node_modules 就先 npm ci（见 ToolkitApp.csproj）
   dotnet build tests/ToolkitApp.Tests.csproj -nologo -v q
   mkdir -p out && mcs -nologo -out:out/AccountServer.exe stubs/AccountServer.cs
 }

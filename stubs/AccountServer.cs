@@ -44,29 +44,26 @@ static class AccountServer
     static string Answer(string path, System.Collections.Specialized.NameValueCollection q, string body, ref string type)
     {
         string account = Str(body, "account"), password = Str(body, "password");
-        lock (Passwords)
+        if (path.EndsWith("/api/accounts/register"))
         {
-            if (path.EndsWith("/api/accounts/register"))
-            {
-                if (account.Length == 0 || password.Length == 0) return Fail("账号和密码不能为空");
-                if (Passwords.ContainsKey(account)) return Fail("账号已存在");
-                Keep(Passwords, "A", account, Hash(password));
-                return "{\"ok\":true}";
-            }
-            if (path.EndsWith("/api/accounts/login"))
-            {
-                string h;
-                if (!Passwords.TryGetValue(account, out h) || h != Hash(password)) return Fail("账号或密码错误");
-                string token = Guid.NewGuid().ToString("N");
-                Keep(Tokens, "T", token, account);
-                return "{\"ok\":true,\"account\":\"" + Esc(account) + "\",\"token\":\"" + token + "\"," + Entitlements() + "}";
-            }
-            if (path.EndsWith("/api/accounts/me"))
-            {
-                string who;
-                if (!Tokens.TryGetValue(q["token"] ?? "", out who)) return Fail("登录已失效，请重新登录");
-                return "{\"ok\":true,\"account\":\"" + Esc(who) + "\"," + Entitlements() + "}";
-            }
+            if (account.Length == 0 || password.Length == 0) return Fail("账号和密码不能为空");
+            if (Passwords.ContainsKey(account)) return Fail("账号已存在");
+            Keep(Passwords, "A", account, Hash(password));
+            return "{\"ok\":true}";
+        }
+        if (path.EndsWith("/api/accounts/login"))
+        {
+            string h;
+            if (!Passwords.TryGetValue(account, out h) || h != Hash(password)) return Fail("账号或密码错误");
+            string token = Guid.NewGuid().ToString("N");
+            Keep(Tokens, "T", token, account);
+            return "{\"ok\":true,\"account\":\"" + Esc(account) + "\",\"token\":\"" + token + "\"," + Entitlements() + "}";
+        }
+        if (path.EndsWith("/api/accounts/me"))
+        {
+            string who;
+            if (!Tokens.TryGetValue(q["token"] ?? "", out who)) return Fail("登录已失效，请重新登录");
+            return "{\"ok\":true,\"account\":\"" + Esc(who) + "\"," + Entitlements() + "}";
         }
         if (path.EndsWith("/api/orders/by_device")) return Fail("没有这台设备的已支付订单");
         if (path.EndsWith("/pub/reset.html"))

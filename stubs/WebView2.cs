@@ -13,10 +13,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
