@@ -148,7 +148,7 @@ namespace ToolkitApp
             InitTray();
 
             MainForm.FormClosing += delegate(object o, FormClosingEventArgs e) {
-                if (!ReallyExit) { e.Cancel = true; MainForm.Hide(); ShowBalloon(APP_NAME, "已最小化到托盘，定时任务继续运行。右键托盘图标可退出。"); }
+                if (!ReallyExit && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; MainForm.Hide(); ShowBalloon(APP_NAME, "已最小化到托盘，定时任务继续运行。右键托盘图标可退出。"); }
             };
             UpdateTitle();
 

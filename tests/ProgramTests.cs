@@ -79,6 +79,22 @@ public class ProgramTests
     }
 
     [Fact]
+    public void ClosingHidesToTrayButShutdownCloses()
+    {
+        Call("BuildWindow", NewDir());
+        var form = (System.Windows.Forms.Form)Get("MainForm");
+        MethodInfo closing = typeof(System.Windows.Forms.Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance);
+        var user = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.UserClosing, false);
+        var shutdown = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.WindowsShutDown, false);
+        closing.Invoke(form, new object[] { user });
+        closing.Invoke(form, new object[] { shutdown });
+        ((System.Windows.Forms.NotifyIcon)Get("Tray")).Dispose();
+        form.Dispose();
+        Assert.True(user.Cancel, "关窗应只隐藏到托盘");
+        Assert.False(shutdown.Cancel, "注销 / 关机时不该拦住关窗");
+    }
+
+    [Fact]
     public void FilesBridgeListsReadsAndWrites()
     {
         string d = NewDir();
