@@ -126,7 +126,7 @@ namespace ToolkitApp
             acc.DropDownItems.Add(new ToolStripSeparator());
             acc.DropDownItems.Add(new ToolStripMenuItem("输入激活码（兜底）…", null, delegate { AskForCode(false); }));
             acc.DropDownItems.Add(new ToolStripSeparator());
-            acc.DropDownItems.Add(new ToolStripMenuItem("退出 / Exit", null, delegate { MainForm.Close(); }));
+            acc.DropDownItems.Add(new ToolStripMenuItem("退出 / Exit", null, delegate { ReallyExit = true; if (Tray != null) Tray.Visible = false; MainForm.Close(); }));
             menu.Items.Add(acc);
             var help = new ToolStripMenuItem("帮助 / Help");
             help.DropDownItems.Add(new ToolStripMenuItem("使用说明", null, delegate { ShowHelp(); }));
