@@ -869,7 +869,7 @@ namespace ToolkitApp
                         sb.Append("{\"name\":\"").Append(Esc(f.Name)).Append("\",\"size\":").Append(f.Length)
                           .Append(",\"mtime\":").Append((long)(f.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds)
                           .Append(",\"path\":\"").Append(Esc(f.FullName)).Append("\"}");
-                        if (n > 200) break;
+                        if (n >= 200) break;
                     }
                 }
                 catch { }
