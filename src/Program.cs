@@ -58,9 +58,9 @@ namespace ToolkitApp
         [STAThread]
         static void Main()
         {
-            // .NET 4.x 客户端默认没启用 TLS 1.2；先把协议开起来（12288 = TLS 1.3）。
+            // .NET 4.x 客户端默认没启用 TLS 1.2；先把协议开起来（含 TLS 1.3）。
             // 证书校验只豁免吊销信息取不到的情况，链本身、有效期、签名仍要通过。
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; } catch { }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch { }
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback = delegate(object s, X509Certificate cert,
