@@ -134,7 +134,7 @@ namespace ToolkitApp
                 help.DropDownItems.Add(new ToolStripMenuItem("打开官网", null, delegate { OpenUrl(SITE_URL); }));
             help.DropDownItems.Add(new ToolStripMenuItem("关于 / About", null, delegate {
                 MessageBox.Show(
-                    APP_NAME + "  v" + APP_VER + "\n蜂维办公\n蜂维科技\n" + DESC + "\n\n所有处理都在本机完成，文件不出这台电脑。",
+                    APP_NAME + "  v" + APP_VER + "\n" + COMPANY + "\n" + COMPANY_FULL + "\n" + DESC + "\n\n所有处理都在本机完成，文件不出这台电脑。",
                     "关于 " + APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }));
             menu.Items.Add(help);
