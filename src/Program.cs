@@ -237,8 +237,7 @@ namespace ToolkitApp
             try
             {
                 Tray = new NotifyIcon();
-                Icon ico = LoadIcon();
-                Tray.Icon = ico != null ? ico : System.Drawing.SystemIcons.Application;
+                Tray.Icon = LoadIcon() ?? System.Drawing.SystemIcons.Application;
                 Tray.Text = APP_NAME;
                 Tray.Visible = true;
                 ContextMenuStrip cm = new ContextMenuStrip();
@@ -649,7 +648,7 @@ namespace ToolkitApp
                 Button fg = new Button(); fg.Text = "忘记口令？"; fg.Left = 100; fg.Top = 150;
                 fg.Width = 110; fg.Height = 32; fg.FlatStyle = FlatStyle.Flat; fg.ForeColor = System.Drawing.Color.FromArgb(0xAA, 0x6E, 0x14);
                 fg.Click += delegate {
-                    try { string _b = API_BASE; Process.Start(_b.TrimEnd('/') + "/pub/reset.html"); } catch { }
+                    try { Process.Start(API_BASE.TrimEnd('/') + "/pub/reset.html"); } catch { }
                 };
                 f.Controls.AddRange(new Control[] { info, l1, ta, l2, tp, bLogin, bReg, bCancel, fg });
                 f.AcceptButton = bLogin; f.CancelButton = bCancel;
@@ -879,7 +878,7 @@ namespace ToolkitApp
             // 读文件为 base64
             public string ReadB64(string path)
             {
-                try { byte[] b = File.ReadAllBytes(path); return Convert.ToBase64String(b); }
+                try { return Convert.ToBase64String(File.ReadAllBytes(path)); }
                 catch { return ""; }
             }
             // 写 base64 到文件，同名则加时间后缀，返回实际写入的完整路径
