@@ -114,9 +114,9 @@ namespace ToolkitApp
             MainForm = new Form();
             MainForm.Width = 1200;
             MainForm.Height = 880;
-            MainForm.MinimumSize = new System.Drawing.Size(880, 620);
+            MainForm.MinimumSize = new Size(880, 620);
             MainForm.StartPosition = FormStartPosition.CenterScreen;
-            MainForm.BackColor = System.Drawing.Color.White;
+            MainForm.BackColor = Color.White;
             MainForm.Icon = LoadIcon();
 
             var menu = new MenuStrip();
@@ -140,7 +140,7 @@ namespace ToolkitApp
             menu.Items.Add(help);
             MainForm.MainMenuStrip = menu;
 
-            var host = new Panel(); host.Dock = DockStyle.Fill; host.BackColor = System.Drawing.Color.White;
+            var host = new Panel(); host.Dock = DockStyle.Fill; host.BackColor = Color.White;
             MainForm.Controls.Add(host);
             WebView2 view = new WebView2(); view.Dock = DockStyle.Fill;
             host.Controls.Add(view);
@@ -237,7 +237,7 @@ namespace ToolkitApp
             try
             {
                 Tray = new NotifyIcon();
-                Tray.Icon = LoadIcon() ?? System.Drawing.SystemIcons.Application;
+                Tray.Icon = LoadIcon() ?? SystemIcons.Application;
                 Tray.Text = APP_NAME;
                 Tray.Visible = true;
                 ContextMenuStrip cm = new ContextMenuStrip();
@@ -646,7 +646,7 @@ namespace ToolkitApp
                 bLogin.Click += delegate { run(false); };
                 bReg.Click += delegate { run(true); };
                 Button fg = new Button(); fg.Text = "忘记口令？"; fg.Left = 100; fg.Top = 150;
-                fg.Width = 110; fg.Height = 32; fg.FlatStyle = FlatStyle.Flat; fg.ForeColor = System.Drawing.Color.FromArgb(0xAA, 0x6E, 0x14);
+                fg.Width = 110; fg.Height = 32; fg.FlatStyle = FlatStyle.Flat; fg.ForeColor = Color.FromArgb(0xAA, 0x6E, 0x14);
                 fg.Click += delegate {
                     try { Process.Start(API_BASE.TrimEnd('/') + "/pub/reset.html"); } catch { }
                 };
@@ -686,7 +686,7 @@ namespace ToolkitApp
                 info.Left = 16; info.Top = 14; info.Width = 610; info.Height = 34;
                 TextBox box = new TextBox();
                 box.Left = 16; box.Top = 50; box.Width = 610; box.Height = 140;
-                box.Multiline = true; box.ScrollBars = ScrollBars.Vertical; box.Font = new System.Drawing.Font("Consolas", 9);
+                box.Multiline = true; box.ScrollBars = ScrollBars.Vertical; box.Font = new Font("Consolas", 9);
                 Button ok = new Button(); ok.Text = "激活"; ok.Left = 420; ok.Top = 210; ok.Width = 100; ok.Height = 32;
                 Button cancel = new Button(); cancel.Text = (force ? "退出" : "取消"); cancel.Left = 526; cancel.Top = 210; cancel.Width = 100; cancel.Height = 32;
                 cancel.DialogResult = DialogResult.Cancel;
